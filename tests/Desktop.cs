@@ -17,7 +17,7 @@ using Xunit;
 sealed class Desktop : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "desktop-test-" + Guid.NewGuid().ToString("N"));
-    public Process Program;
+    private Process Program;
     private readonly List<Process> started = new List<Process>();
     private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 

@@ -39,7 +39,6 @@ public class WeSingTests
             desktop.Window(1, wesing.Id, "晴天", "50020\t0:05 / 4:29");
             desktop.Window(2, desktop.Named("Other").Id, "全民K歌 - 晴天", "50020\t0:05 / 4:29");
             desktop.Start("--player", "WeSing");
-            desktop.Until(s => true);
             var sample = desktop.Until(s => true);
             Assert.Equal("", sample.title);
             Assert.Null(sample.positionMs);
