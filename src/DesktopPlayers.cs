@@ -76,13 +76,13 @@ public class DesktopPlayers
         position = duration = 0;
         var match = Pair.Match(text ?? "");
         if (!match.Success) return false;
-        int p = int.Parse(match.Groups[1].Value), pr = int.Parse(match.Groups[2].Value);
-        int d = int.Parse(match.Groups[3].Value), dr = int.Parse(match.Groups[4].Value);
+        int positionMinutes = int.Parse(match.Groups[1].Value), positionSeconds = int.Parse(match.Groups[2].Value);
+        int durationMinutes = int.Parse(match.Groups[3].Value), durationSeconds = int.Parse(match.Groups[4].Value);
         // Seconds of 60 or more are rejected so that a clock-like string that is not a time cannot
         // be read as one.
-        if (pr >= 60 || dr >= 60) return false;
-        position = (p * 60 + pr) * 1000.0;
-        duration = (d * 60 + dr) * 1000.0;
+        if (positionSeconds >= 60 || durationSeconds >= 60) return false;
+        position = (positionMinutes * 60 + positionSeconds) * 1000.0;
+        duration = (durationMinutes * 60 + durationSeconds) * 1000.0;
         // Position may run up to one second past duration, since the two labels can update a tick
         // apart. A zero duration is rejected.
         return duration > 0 && position <= duration + 1000;
