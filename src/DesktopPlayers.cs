@@ -443,7 +443,7 @@ public class DesktopPlayers
                         // cloudmusic scans at most 6000 elements. KuGou checks only the last 160.
                         int count = player == "KuGou" ? found.Length : Math.Min(found.Length, 6000);
                         string pairedLabel = "";
-                        bool immediateProgress = false;
+                        bool sliderSeen = false;
                         for (int i = player == "KuGou" ? Math.Max(0, count - 160) : 0; i < count; i++)
                         {
                             var item = found.GetElement(i);
@@ -458,24 +458,24 @@ public class DesktopPlayers
                                     pairedLabel = name;
                                     // Once the slider has been seen, any later list row with " - "
                                     // becomes the label directly.
-                                    if (immediateProgress) netLabel = name;
+                                    if (sliderSeen) netLabel = name;
                                 }
                                 if (player == "KuGou" && controlType == 50015 && name == "进度")
                                 {
-                                    immediateProgress = true;
-                                    double ignore, total;
-                                    if (Progress(item, out ignore, out total))
+                                    sliderSeen = true;
+                                    double sliderPosition, sliderDuration;
+                                    if (Progress(item, out sliderPosition, out sliderDuration))
                                     {
                                         Release(progress);
                                         progress = item; item = null;
-                                        position = ignore; duration = total; hasProgress = true;
+                                        position = sliderPosition; duration = sliderDuration; hasProgress = true;
                                     }
                                     continue;
                                 }
                                 double foundPosition, foundDuration;
                                 // After the KuGou slider has been found, text time pairs are
                                 // ignored so they cannot replace it.
-                                if (Times(name, out foundPosition, out foundDuration) && !immediateProgress)
+                                if (Times(name, out foundPosition, out foundDuration) && !sliderSeen)
                                 {
                                     Release(progress);
                                     progress = item; item = null;
