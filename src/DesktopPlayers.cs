@@ -38,7 +38,7 @@ public class DesktopPlayers
     private static extern bool IsWindow(IntPtr hwnd);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetWindowText(IntPtr hwnd, System.Text.StringBuilder text, int max);
+    private static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int max);
 
     [DllImport("user32.dll")]
     private static extern bool EnumWindows(EnumWindowCallback callback, IntPtr parameter);
@@ -122,7 +122,7 @@ public class DesktopPlayers
 
     private static string WindowText(IntPtr handle)
     {
-        var text = new System.Text.StringBuilder(2048);
+        var text = new StringBuilder(2048);
         GetWindowText(handle, text, text.Capacity);
         return text.ToString();
     }
@@ -263,9 +263,8 @@ public class DesktopPlayers
             var sample = new Sample { player = "KuGou", title = "", label = "", status = "Unknown" };
             try
             {
-                var kugous = Process.GetProcessesByName("KuGou");
                 bool alive = false;
-                foreach (var process in kugous)
+                foreach (var process in Process.GetProcessesByName("KuGou"))
                     using (process)
                     {
                         // The current window is kept while its process is still running. Otherwise
@@ -382,9 +381,8 @@ public class DesktopPlayers
             var sample = new Sample { player = player, title = "", label = "", status = "Unknown" };
             try
             {
-                var processes = Process.GetProcessesByName(player);
                 bool alive = false;
-                foreach (var p in processes)
+                foreach (var p in Process.GetProcessesByName(player))
                     using (p)
                     {
                         if (Alive(handle) && p.Id == GetPid(handle))
